@@ -3,7 +3,7 @@ using System;
 namespace BelveVo
 {
     /// <summary>
-    /// Shared constants; the webapp timing values are static fields, not constants, so they can be
+    /// Shared constants; the endpoint and the webapp timing values are static fields, not constants, so they can be
     /// changed at run time.
     /// </summary>
     public class DistSystemConstants
@@ -12,7 +12,7 @@ namespace BelveVo
         /// <summary>
         /// Azure Constants..
         /// </summary>
-        public const string S_AZURE_ENDPOINT_URL = @"https://management.azure.com";
+        public static string S_AZURE_ENDPOINT_URL = @"https://management.azure.com";
         /// <summary>
         /// GetAccessToken builds the same authority address inline instead of reading this value.
         /// </summary>
