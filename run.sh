@@ -15,15 +15,16 @@ dotnet build example -v q -nologo
 
 export MONO_IOMAP=all
 export APPSERVICE_ROOT="$(mktemp -d)"
-export AZURE_ENDPOINT_URL="http://127.0.0.1:${APPSERVICE_PORT:-7071}"
+port="${APPSERVICE_PORT:-7071}"
+export AZURE_ENDPOINT_URL="http://127.0.0.1:$port"
 node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence \
     --disableTelemetry --skipApiVersionCheck >/dev/null &
 azurite=$!
-mono stubs/AppService/bin/Debug/net48/AppService.exe "$APPSERVICE_ROOT" "${APPSERVICE_PORT:-7071}" &
+mono stubs/AppService/bin/Debug/net48/AppService.exe "$APPSERVICE_ROOT" "$port" &
 appservice=$!
 trap 'kill $azurite $appservice 2>/dev/null; rm -rf "$APPSERVICE_ROOT"' EXIT
-for port in 10000 "${APPSERVICE_PORT:-7071}"; do
-    for i in $(seq 50); do (echo >"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
+for p in 10000 "$port"; do
+    for i in $(seq 50); do (echo >"/dev/tcp/127.0.0.1/$p") 2>/dev/null && break; sleep 0.2; done
 done
 
 if [ "$mode" = example ]; then
