@@ -20,7 +20,8 @@ export AZURE_ENDPOINT_URL="http://127.0.0.1:$port"
 node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence \
     --disableTelemetry --skipApiVersionCheck >/dev/null &
 azurite=$!
-mono stubs/AppService/bin/Debug/net48/AppService.exe "$APPSERVICE_ROOT" "$port" &
+# A backup there takes 3 s, longer than the two waits of a job polling each second, as the tests do.
+mono stubs/AppService/bin/Debug/net48/AppService.exe "$APPSERVICE_ROOT" "$port" 3 &
 appservice=$!
 trap 'kill $azurite $appservice 2>/dev/null; rm -rf "$APPSERVICE_ROOT"' EXIT
 for p in 10000 "$port"; do

@@ -66,8 +66,7 @@ namespace BelveVo
             string sResponse = "";
             string sWebAppBakupURL = "";
             DateTime tCurTime = System.DateTime.Now;
-            // Despite the name, this is the poll interval used for each fixed sleep; tTimeout is
-            // computed but never consulted.
+            // Despite the name, this is the poll interval; tTimeout ends the backup status polling.
             TimeSpan tsTimeout = new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_BACKUP_POLLINTERVAL_SECONDS);
             DateTime tTimeout = tCurTime + new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_BACKUP_TIMEOUT_SECONDS);
             try
@@ -136,10 +135,15 @@ namespace BelveVo
 
                 Thread.Sleep((int)tsTimeout.TotalMilliseconds);
 
-                //Check backup status..
-                if (!GetAzureWebAppBackupStatus(nBackupId, oAzureStorage.m_sToken))
+                //Check backup status until it succeeds or the timeout passes..
+                while (!GetAzureWebAppBackupStatus(nBackupId, oAzureStorage.m_sToken))
                 {
-                    LogErrorMsg("Failed to get a backup status.");
+                    if (System.DateTime.Now >= tTimeout)
+                    {
+                        LogErrorMsg("Failed to get a backup status.");
+                        return false;
+                    }
+                    Thread.Sleep((int)tsTimeout.TotalMilliseconds);
                 }
 
                 List<string> arrayFileNames = new List<string>();

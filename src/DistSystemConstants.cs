@@ -79,8 +79,8 @@ namespace BelveVo
         /// </summary>
         public static int N_AZURE_WEBAPP_BACKUP_TIMEOUT_SECONDS = 3600;
         /// <summary>
-        /// Used as one fixed sleep per step, not repeated polling, so raising it directly lengthens
-        /// each backup and restore.
+        /// The backup status is polled at this interval until N_AZURE_WEBAPP_BACKUP_TIMEOUT_SECONDS;
+        /// the backup also sleeps it once before the first poll and once before the download.
         /// </summary>
         public static int N_AZURE_WEBAPP_BACKUP_POLLINTERVAL_SECONDS = 10;
         public static int N_AZURE_WEBAPP_RESTORE_TIMEOUT_SECONDS = 3600;

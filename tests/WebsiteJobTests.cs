@@ -25,7 +25,7 @@ namespace BelveVo.Tests
         public WebsiteJobTests()
         {
             DistSystemConstants.S_AZURE_ENDPOINT_URL = Environment.GetEnvironmentVariable("AZURE_ENDPOINT_URL");
-            DistSystemConstants.N_AZURE_WEBAPP_BACKUP_POLLINTERVAL_SECONDS = 0;
+            DistSystemConstants.N_AZURE_WEBAPP_BACKUP_POLLINTERVAL_SECONDS = 1;
             DistSystemConstants.N_AZURE_WEBAPP_RESTORE_POLLINTERVAL_SECONDS = 0;
 
             Directory.CreateDirectory(Path.Combine(m_sSiteRoot, m_sSite, "css"));

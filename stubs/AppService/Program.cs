@@ -1,8 +1,9 @@
 // Stand-in for the Azure App Service management REST API, which can't be had here. It serves web
 // sites from a folder (<root>/<site>/ is a site's content) on a loopback port and answers the three
 // calls AzureWebApp makes: backup, backup status and restoreFromBackupBlob, moving the files through
-// the blob container named by the request's SAS URL.
-// Usage: AppService.exe <root> <port>
+// the blob container named by the request's SAS URL. As the real service does, a backup runs in the
+// background: it reports InProgress for <backupSeconds> (default 0), then writes its files.
+// Usage: AppService.exe <root> <port> [backupSeconds]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +12,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Newtonsoft.Json.Linq;
@@ -23,13 +25,15 @@ namespace AppService
             @"^/subscriptions/[^/]+/resourceGroups/[^/]+/providers/Microsoft\.Web/sites/([^/]+)/(backup|backups/(\d+)|restoreFromBackupBlob)$");
 
         private static string s_sRoot;
+        private static int s_nBackupSeconds = 0;
         private static int s_nLastBackupId = 0;
-        // Backup id -> site name and finishedTimeStamp.
-        private static readonly Dictionary<int, Tuple<string, string>> s_dBackups = new Dictionary<int, Tuple<string, string>>();
+        // Backup id -> site name, status and finishedTimeStamp; locked, as backups run on other threads.
+        private static readonly Dictionary<int, string[]> s_dBackups = new Dictionary<int, string[]>();
 
         public static void Main(string[] args)
         {
             s_sRoot = args[0];
+            s_nBackupSeconds = args.Length > 2 ? int.Parse(args[2]) : 0;
             HttpListener oListener = new HttpListener();
             oListener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", args[1]));
             oListener.Start();
@@ -92,7 +96,38 @@ namespace AppService
             DateTime tNow = DateTime.UtcNow;
             int nBackupId = ++s_nLastBackupId;
             string sBackupName = string.Format("{0}_{1:yyyyMMddHHmmss}", sSite, tNow);
+            lock (s_dBackups)
+            {
+                s_dBackups[nBackupId] = new[] { sSite, "InProgress", null };
+            }
 
+            ThreadPool.QueueUserWorkItem(o => RunBackup(oContainer, sSite, sSitePath, nBackupId, sBackupName, tNow));
+            Answer(oContext, 200, "OK", new JObject(new JProperty("properties", new JObject(
+                new JProperty("id", nBackupId), new JProperty("status", "Created"), new JProperty("backupName", sBackupName)))));
+        }
+
+        private static void RunBackup(CloudBlobContainer oContainer, string sSite, string sSitePath, int nBackupId, string sBackupName, DateTime tNow)
+        {
+            string sStatus = "Failed";
+            try
+            {
+                Thread.Sleep(s_nBackupSeconds * 1000);
+                WriteBackup(oContainer, sSite, sSitePath, nBackupId, sBackupName, tNow);
+                sStatus = "Succeeded";
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Backup {0} failed: {1}", nBackupId, ex.Message);
+            }
+
+            lock (s_dBackups)
+            {
+                s_dBackups[nBackupId] = new[] { sSite, sStatus, DateTime.UtcNow.ToString("o") };
+            }
+        }
+
+        private static void WriteBackup(CloudBlobContainer oContainer, string sSite, string sSitePath, int nBackupId, string sBackupName, DateTime tNow)
+        {
             string sZipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
             ZipFile.CreateFromDirectory(sSitePath, sZipPath);
             try
@@ -111,22 +146,23 @@ namespace AppService
             string sTime = tNow.ToString("o");
             XElement oXml = new XElement("backup", new XElement("site", sSite), new XElement("id", nBackupId), new XElement("created", sTime));
             oContainer.GetBlockBlobReference(sBackupName + ".xml").UploadText(oXml.ToString());
-
-            s_dBackups[nBackupId] = Tuple.Create(sSite, sTime);
-            Answer(oContext, 200, "OK", new JObject(new JProperty("properties", new JObject(
-                new JProperty("id", nBackupId), new JProperty("status", "Created"), new JProperty("backupName", sBackupName)))));
         }
 
         private static void BackupStatus(HttpListenerContext oContext, string sSite, int nBackupId)
         {
-            if (!s_dBackups.TryGetValue(nBackupId, out Tuple<string, string> oBackup) || oBackup.Item1 != sSite)
+            string[] arrayBackup;
+            lock (s_dBackups)
+            {
+                s_dBackups.TryGetValue(nBackupId, out arrayBackup);
+            }
+            if (arrayBackup == null || arrayBackup[0] != sSite)
             {
                 Answer(oContext, 404, "Not Found", Error("ResourceNotFound", "No backup " + nBackupId));
                 return;
             }
 
             Answer(oContext, 200, "OK", new JObject(new JProperty("properties", new JObject(
-                new JProperty("id", nBackupId), new JProperty("status", "Succeeded"), new JProperty("finishedTimeStamp", oBackup.Item2)))));
+                new JProperty("id", nBackupId), new JProperty("status", arrayBackup[1]), new JProperty("finishedTimeStamp", arrayBackup[2])))));
         }
 
         private static void Restore(HttpListenerContext oContext, string sSitePath, JObject oBody)
