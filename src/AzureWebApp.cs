@@ -148,8 +148,7 @@ namespace BelveVo
 
                 List<string> arrayFileNames = new List<string>();
 
-                // If the response has no backupName the list stays empty, nothing is downloaded or
-                // deleted, and the method still returns true.
+                // Without a backupName there is nothing to download, so the backup fails.
                 if (oJson != null && oJson["properties"]["backupName"] != null)
                 {
                     sBackupFileName = (string)oJson["properties"]["backupName"];
@@ -158,6 +157,11 @@ namespace BelveVo
                     arrayFileNames.Add(sBackupFileName + ".log");
                     arrayFileNames.Add(sBackupFileName + ".xml");
 
+                }
+                else
+                {
+                    LogErrorMsg("Failed to get a backup name.");
+                    return false;
                 }
 
                 if (!Directory.Exists(m_sBackupPath))
