@@ -228,6 +228,7 @@ namespace BelveVo
                 oBlockBlob.DownloadToStream(fileStream);
 
             }
+            stream.Dispose();
 
 
             return true;

@@ -301,12 +301,10 @@ namespace BelveVo
 
                     if (sStatus == "Succeeded")
                     {
-                        // A missing finishedTimeStamp casts to null, which differs from "" and so
-                        // still returns true.
                         sFinishedTimeStamp = (string)oJson["properties"]["finishedTimeStamp"];
                     }
 
-                    if (sFinishedTimeStamp != "")
+                    if (!string.IsNullOrEmpty(sFinishedTimeStamp))
                     {
                         return true;
                     }
