@@ -66,8 +66,7 @@ namespace BelveVo
             string sResponse = "";
             string sWebAppBakupURL = "";
             DateTime tCurTime = System.DateTime.Now;
-            // Despite the name, this is the poll interval; tTimeout ends the backup status polling.
-            TimeSpan tsTimeout = new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_BACKUP_POLLINTERVAL_SECONDS);
+            TimeSpan tsPollInterval = new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_BACKUP_POLLINTERVAL_SECONDS);
             DateTime tTimeout = tCurTime + new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_BACKUP_TIMEOUT_SECONDS);
             try
             {
@@ -133,7 +132,7 @@ namespace BelveVo
 
                 //Wait until Backup Completes..
 
-                Thread.Sleep((int)tsTimeout.TotalMilliseconds);
+                Thread.Sleep((int)tsPollInterval.TotalMilliseconds);
 
                 //Check backup status until it succeeds or the timeout passes..
                 while (!GetAzureWebAppBackupStatus(nBackupId, oAzureStorage.m_sToken))
@@ -143,7 +142,7 @@ namespace BelveVo
                         LogErrorMsg("Failed to get a backup status.");
                         return false;
                     }
-                    Thread.Sleep((int)tsTimeout.TotalMilliseconds);
+                    Thread.Sleep((int)tsPollInterval.TotalMilliseconds);
                 }
 
                 List<string> arrayFileNames = new List<string>();
@@ -171,7 +170,7 @@ namespace BelveVo
 
                 // A second fixed wait before reading the container, giving the provider time to
                 // finish writing the files.
-                Thread.Sleep((int)tsTimeout.TotalMilliseconds);
+                Thread.Sleep((int)tsPollInterval.TotalMilliseconds);
 
                 // A fresh instance is created so that its container reference is set by
                 // selectContainer before downloading.
@@ -333,7 +332,7 @@ namespace BelveVo
             string sRestoreStatusUrl = "";
             string sStorageAccountUrl = "";
             DateTime tCurTime = System.DateTime.Now;
-            TimeSpan tsTimeout = new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_RESTORE_POLLINTERVAL_SECONDS);
+            TimeSpan tsPollInterval = new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_RESTORE_POLLINTERVAL_SECONDS);
             DateTime tTimeout = tCurTime + new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_RESTORE_TIMEOUT_SECONDS);
             try
             {
@@ -412,7 +411,7 @@ namespace BelveVo
                 }
 
                 // A fixed wait after upload before generating the SAS and requesting the restore.
-                Thread.Sleep((int)tsTimeout.TotalMilliseconds);
+                Thread.Sleep((int)tsPollInterval.TotalMilliseconds);
 
                 m_logger.Debug(String.Format("Get storage account Url."));
                 sStorageAccountUrl = oAzureStorage.GetContainerSasUri(m_sContainerName);
@@ -434,7 +433,7 @@ namespace BelveVo
 
                 // The restore is only requested here; this wait does not confirm completion, and
                 // the status URL is never polled.
-                Thread.Sleep((int)tsTimeout.TotalMilliseconds);
+                Thread.Sleep((int)tsPollInterval.TotalMilliseconds);
 
 
                 m_logger.Debug(String.Format("Delete backup files from Azure storage account."));
