@@ -30,7 +30,7 @@ namespace BelveVo
 
         public string m_sToken;
 
-        private const string sContainerName = "pelvevel";
+        private const string sContainerName = DistSystemConstants.S_AZURE_PROP_CONTAINER_NAME;
 
 
         //Constructor..
@@ -98,7 +98,7 @@ namespace BelveVo
             {
                 ClientCredential oClientCredential = new ClientCredential(sClientId, sClientSecret);
 
-                AuthenticationContext oAuthenticationContext = new AuthenticationContext("https://login.windows.net/" + sTenantId);
+                AuthenticationContext oAuthenticationContext = new AuthenticationContext(DistSystemConstants.S_AZURE_AUTHENTICATION_AUTHORITY_URL + sTenantId);
 
                 // The token is for the Azure management resource, which the REST calls in
                 // AzureWebApp require.

@@ -20,10 +20,10 @@ namespace BelveVo
     public class AzureWebApp : CDistributedSystemBase
     {
         /// <summary>
-        /// Must match the container name AzureStorage uses for SAS and delete, since those methods
-        /// ignore the name passed in.
+        /// The container AzureStorage also uses for SAS and delete, since those methods ignore the
+        /// name passed in.
         /// </summary>
-        private const string m_sContainerName = "pelvevel";
+        private const string m_sContainerName = DistSystemConstants.S_AZURE_PROP_CONTAINER_NAME;
 
         private string m_sStorageConnectionString = "";
         private string m_sClientId="";

@@ -13,13 +13,10 @@ namespace BelveVo
         /// Azure Constants..
         /// </summary>
         public static string S_AZURE_ENDPOINT_URL = @"https://management.azure.com";
-        /// <summary>
-        /// GetAccessToken builds the same authority address inline instead of reading this value.
-        /// </summary>
         public const string S_AZURE_AUTHENTICATION_AUTHORITY_URL = @"https://login.windows.net/";
         public const string S_AZURE_AUTHENTICATION_RESOURCE_URL = @"https://management.core.windows.net/";
         /// <summary>
-        /// Must equal the container name hard-coded in AzureWebApp and AzureStorage.
+        /// The staging container of AzureWebApp and AzureStorage.
         /// </summary>
         public const string S_AZURE_PROP_CONTAINER_NAME = "pelvevel";
         public const string S_AZURE_PROP_USER_NAME = "Cloud User ID";
