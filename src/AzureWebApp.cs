@@ -336,7 +336,7 @@ namespace BelveVo
             DateTime tTimeout = tCurTime + new TimeSpan(0, 0, DistSystemConstants.N_AZURE_WEBAPP_RESTORE_TIMEOUT_SECONDS);
             try
             {
-                m_logger.Debug(String.Format("Restore started for Azure WebApps."));
+                m_logger.Debug("Restore started for Azure WebApps.");
 
                 if (m_sStorageConnectionString == "" || 
                     m_sClientId == "" || 
@@ -386,11 +386,11 @@ namespace BelveVo
                     
                 }
                 
-                m_logger.Debug(String.Format("Connect to Azure storage account.."));
+                m_logger.Debug("Connect to Azure storage account..");
                 AzureStorage oAzureStorage = new AzureStorage(m_sStorageConnectionString);
 
 
-                m_logger.Debug(String.Format("Check Azure storage container."));
+                m_logger.Debug("Check Azure storage container.");
                 if (!oAzureStorage.IsContainerExist(m_sContainerName))
                 {
                     oAzureStorage.CreateContainer(m_sContainerName);
@@ -398,7 +398,7 @@ namespace BelveVo
                 
                 oAzureStorage.selectContainer(m_sContainerName);
 
-                m_logger.Debug(String.Format("Upload backup files to Azure storage account."));
+                m_logger.Debug("Upload backup files to Azure storage account.");
                 foreach (string sFilePath in fileSetPaths)
                 {
                     
@@ -413,13 +413,13 @@ namespace BelveVo
                 // A fixed wait after upload before generating the SAS and requesting the restore.
                 Thread.Sleep((int)tsPollInterval.TotalMilliseconds);
 
-                m_logger.Debug(String.Format("Get storage account Url."));
+                m_logger.Debug("Get storage account Url.");
                 sStorageAccountUrl = oAzureStorage.GetContainerSasUri(m_sContainerName);
 
-                m_logger.Debug(String.Format("Authenticate an Azure storage account and get Token.."));
+                m_logger.Debug("Authenticate an Azure storage account and get Token..");
                 if (!oAzureStorage.Authenticate(m_sClientId, m_sClientSecret, m_sTenantId))
                 {
-                    LogErrorMsg(string.Format("Failed to authenticate an Azure storage account. "));
+                    LogErrorMsg("Failed to authenticate an Azure storage account. ");
                     return false;
                 }
 
@@ -436,13 +436,13 @@ namespace BelveVo
                 Thread.Sleep((int)tsPollInterval.TotalMilliseconds);
 
 
-                m_logger.Debug(String.Format("Delete backup files from Azure storage account."));
+                m_logger.Debug("Delete backup files from Azure storage account.");
                 foreach (string sFilePath in fileSetPaths)
                 {
 
                     if (!oAzureStorage.DeleteBlob(sFilePath.Substring(sFilePath.LastIndexOf("\\") + 1)))
                     {
-                        LogErrorMsg(string.Format("Failed to delete backup files from Azure storage account. "));
+                        LogErrorMsg("Failed to delete backup files from Azure storage account. ");
                         return false;
                     }
 
@@ -473,7 +473,6 @@ namespace BelveVo
         public bool RequestWebAppRestore(out string sStatusURL, string sStorageAccountUrl, string sBackupFileName, string sToken)
         {
             sStatusURL = "";
-            string sResponse="";
 
 
             string sRequestURL = "";
@@ -482,7 +481,7 @@ namespace BelveVo
 
             try
             {
-                m_logger.Debug(String.Format("Starting Azure website restore..."));
+                m_logger.Debug("Starting Azure website restore...");
 
                 sRequestURL = $"{DistSystemConstants.S_AZURE_ENDPOINT_URL}/subscriptions/{m_sSubscriptionId}" +
                     $"/resourceGroups/{m_sResourceGroupName}/providers/Microsoft.Web/sites/{m_sWebsiteName}/restoreFromBackupBlob?api-version={DistSystemConstants.S_AZURE_WEBAPP_PROP_REST_API_VERSION}";
@@ -504,7 +503,7 @@ namespace BelveVo
 
 
                 //Check Response..
-                m_logger.Debug(String.Format("Check - Azure WebApp restore REST API response."));
+                m_logger.Debug("Check - Azure WebApp restore REST API response.");
                 // Disposes the response whichever branch returns, releasing the HTTP connection.
                 using (oHttpWebResponse)
                 {
